@@ -13,6 +13,9 @@ using MelonLoader;
 using MelonLoader.Utils;
 using UnityEngine;
 
+[assembly: MelonInfo(typeof(FusionFriends.FriendMod), "Fusion Friends", "0.1.0")]
+[assembly: MelonGame("Stress Level Zero", "BONELAB")]
+
 namespace FusionFriends;
 
 public sealed class FriendMod : MelonMod
