@@ -26,5 +26,5 @@ public sealed class PlayerInfo
     public ulong PlatformID { get; set; }
     public string Username { get; set; }
     public PlayerInfo() { }
-    public PlayerInfo(PlayerID id) : this() => Username = PlayerIDManager.Players.First(x => x.PlatformID == id.PlatformID).Username;
+    public PlayerInfo(PlayerID id) => Username = PlayerIDManager.Players.First(x => x.PlatformID == id.PlatformID).Username;
 }
