@@ -28,7 +28,7 @@ public sealed class FriendStore
         }
         catch (Exception ex)
         {
-            _entries.Clear(); IsReadOnly = true;
+            IsReadOnly = true;
             LoadError = _file + " could not be read and was left as it is: " + ex.Message;
             return false;
         }
