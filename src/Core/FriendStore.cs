@@ -76,7 +76,8 @@ public sealed class FriendStore
         try
         {
             Directory.CreateDirectory(Path.GetDirectoryName(_file)!);
-            File.WriteAllText(_file, JsonSerializer.Serialize(_entries));
+            File.WriteAllText(_file + ".tmp", JsonSerializer.Serialize(_entries));
+            File.Move(_file + ".tmp", _file, true);
             return true;
         }
         catch (Exception ex)
