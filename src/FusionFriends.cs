@@ -270,8 +270,8 @@ public sealed class FriendMod : MelonMod
         var layer = NetworkLayerManager.Layer;
         Action? join = layer switch
         {
-            SteamNetworkLayer steam => () => steam.JoinServer((Steamworks.SteamId)friend.PlatformId),
-            LabFusion.Network.Proxy.ProxyNetworkLayer proxy => () => proxy.JoinServer((Steamworks.SteamId)friend.PlatformId),
+            SteamNetworkLayer steam => () => steam.JoinServer(friend.PlatformId),
+            LabFusion.Network.Proxy.ProxyNetworkLayer proxy => () => proxy.JoinServer(friend.PlatformId),
             _ => null
         };
         if (join == null) return;
